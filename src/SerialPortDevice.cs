@@ -230,13 +230,14 @@ namespace WordCard
         {
             List<byte> listData = new List<byte>();
             int nLen = 2;
-            // With null data nLen stays 2, but AddRange below still needs a non-null array.
+            // With null data nLen stays 2 and no data bytes are added.
             if (BytesNotBlank(data))
                 nLen += data.Length;
 
             listData.AddRange(new byte[] { icDev, icDev, (byte)nLen, cmd });
 
-            listData.AddRange(data);
+            if (BytesNotBlank(data))
+                listData.AddRange(data);
             var temp = ToXOR(listData.GetRange(2, listData.Count - 2).ToArray());
             listData.Add(temp);
 

@@ -25,8 +25,8 @@ namespace WordCard
             {
                 str.Split('-').ToList().ForEach(p =>
                 {
-                    // Each part goes through ToSByte, so values above 7F throw OverflowException
-                    // instead of parsing as a byte.
+                    // Each part goes through ToSByte: a value above 7F parses as a negative
+                    // number, and the cast gives back the same byte.
                     bytes.Add((byte)Convert.ToSByte(p, 16));
                 });
             }
@@ -83,7 +83,7 @@ namespace WordCard
         public static long ConvertDataTimeToLong(DateTime dt)
         {
             // Ticks are 100 ns. Dropping the last four digits turns them into milliseconds since
-            // local 1970-01-01, which differs from a UTC epoch by the zone offset.
+            // the UTC epoch, which dtStart gives in local time for a local dt.
             DateTime dtStart = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1));
             TimeSpan toNow = dt.Subtract(dtStart);
             long timeStamp = toNow.Ticks;
