@@ -11,7 +11,6 @@ public class DeviceTests
 {
     static readonly string CardFile = Environment.GetEnvironmentVariable("WORDCARD_CARD");
     static readonly byte[] BlankCard = File.ReadAllBytes(CardFile);
-    static readonly byte[] Keys = { 0x11, 0x22, 0x33, 0x44, 0x55, 0x66 };
     static readonly List<byte> BlankTrailer = Utils.Get16BytesByUnderline("FF-FF-FF-FF-FF-FF-FF-07-80-69-FF-FF-FF-FF-FF-FF").ToList();
     static readonly List<byte> IssuedTrailer = Utils.Get16BytesByUnderline("11-22-33-44-55-66-FF-07-80-69-11-22-33-44-55-66").ToList();
 
@@ -24,7 +23,7 @@ public class DeviceTests
 
     static CardInfo NewCardInfo()
     {
-        return new CardInfo { InitPass = BlankTrailer.Take(6).ToArray(), CardPass = Keys, OldPassByte = BlankTrailer, NewPassByte = IssuedTrailer };
+        return new CardInfo { InitPass = BlankTrailer.Take(6).ToArray(), CardPass = IssuedTrailer.Take(6).ToArray(), OldPassByte = BlankTrailer, NewPassByte = IssuedTrailer };
     }
 
     static byte[] Block(byte[] card, int block, int count = 16)

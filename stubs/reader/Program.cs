@@ -27,13 +27,7 @@ class Reader
         var request = new List<byte>();
         while (true)
         {
-            byte b = (byte)port.ReadByte();
-            if (request.Count < 2 && b != 0x00)
-            {
-                request.Clear();
-                continue;
-            }
-            request.Add(b);
+            request.Add((byte)port.ReadByte());
             // Request: 00 00 len cmd data xor, with len = data length + 2.
             if (request.Count < 3 || request.Count < request[2] + 3)
                 continue;
