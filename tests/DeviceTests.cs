@@ -5,8 +5,11 @@ using System.Linq;
 using WordCard;
 using Xunit;
 
-// SerialPortDevice's jobs against the stand-in reader that stubs/with-reader starts. The tests
-// of this class share the port, so they run one at a time.
+// The tests share the port, and Close logs through Utils.SaveLog, whose appends lose a line when
+// two overlap (Mono refuses the second open of the file); so no two tests run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// SerialPortDevice's jobs against the stand-in reader that stubs/with-reader starts.
 public class DeviceTests
 {
     static readonly string CardFile = Environment.GetEnvironmentVariable("WORDCARD_CARD");

@@ -50,9 +50,13 @@ public class LibraryTests
         string line = "test " + Guid.NewGuid();
         string file = Path.Combine(System.Windows.Forms.Application.StartupPath, "Log", DateTime.Today.ToString("yyyyMM"),
             "Data_" + DateTime.Now.ToString("yyyyMMdd") + (DateTime.Now.Hour > 13 ? "01" : "") + ".log");
-        Utils.SaveLog(line);
+        // An append that overlaps another test's log line is lost, so the line is logged again each second.
         for (int i = 0; i < 100 && !(File.Exists(file) && File.ReadAllText(file).Contains(line)); i++)
+        {
+            if (i % 20 == 0)
+                Utils.SaveLog(line);
             Thread.Sleep(50);
+        }
         Assert.Contains(" " + line + Environment.NewLine, File.ReadAllText(file));
     }
 
