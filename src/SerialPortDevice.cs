@@ -691,9 +691,9 @@ namespace WordCard
             temp = SendAndGetData((byte)Cmd.CONTINUOUS_WRITE_SECTION, EncodeDataByBlock((int)Cmd.CONTINUOUS_WRITE_SECTION, data, sector, cardInfo, false), out recData);
             if (temp != (int)RETCODE.SUCCESS)
             {
-                // Read-back runs with msg cleared by readSector; msg stays non-empty only if the
-                // data differs.
-                byte[] readData = readSector(out msg, false, sector);
+                // Read-back of the sector that holds block index sector runs with msg cleared by
+                // readSector; msg stays non-empty only if the data differs.
+                byte[] readData = readSector(out msg, false, sector / 4);
                 if (readData == null || !data.SequenceEqual(readData))
                 {
                     msg = Error.GetErrorMsg(temp);

@@ -80,6 +80,17 @@ public class DeviceTests
         device.CreateCard(out msg, NewCardInfo());
         Assert.Equal("", msg);
         Assert.Equal(card, File.ReadAllBytes(CardFile));
+
+        // Keyed 00×6, with sectors 1 to 3 already clear and data in sector 4: each data write
+        // fails under the caller's keys but reads back as written, so only the keys step fails.
+        var keyed = (byte[])BlankCard.Clone();
+        for (int trailer = 3; trailer < 64; trailer += 4)
+            Utils.Get16BytesByUnderline("00-00-00-00-00-00-FF-07-80-69-00-00-00-00-00-00").CopyTo(keyed, trailer * 16);
+        for (int i = 16 * 16; i < 19 * 16; i++)
+            keyed[i] = 0x5A;
+        File.WriteAllBytes(CardFile, keyed);
+        device.CreateCard(out msg, NewCardInfo());
+        Assert.Equal("回应字节命令字不对，数据包：", msg);
     }
 
     [Fact]
