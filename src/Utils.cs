@@ -98,8 +98,9 @@ namespace WordCard
         /// <param name="strContent"></param>
         static public void SaveLog(string strContent)
         {
-            // The lock only covers choosing the path. The actual append runs on a background
-            // thread, so the order of lines is not guaranteed and write errors are swallowed.
+            // The append runs on a background thread and takes the same lock, so two appends never
+            // open the file at once; the order of lines is not guaranteed and write errors are
+            // swallowed.
             lock (lockLog)
             {
                 string var = System.IO.Path.Combine(System.Windows.Forms.Application.StartupPath,
@@ -118,6 +119,7 @@ namespace WordCard
 
                 new System.Threading.Thread(new System.Threading.ThreadStart(() =>
                 {
+                    lock (lockLog)
                     try
                     {
                         using (System.IO.FileStream fs = new System.IO.FileStream(logFile, FileMode.Append))

@@ -5,10 +5,6 @@ using System.Linq;
 using WordCard;
 using Xunit;
 
-// The tests share the port, and Close logs through Utils.SaveLog, whose appends lose a line when
-// two overlap (Mono refuses the second open of the file); so no two tests run at once.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 // SerialPortDevice's jobs against the stand-in reader that stubs/with-reader starts.
 public class DeviceTests
 {

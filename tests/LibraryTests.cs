@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using WordCard;
 using Xunit;
@@ -45,19 +46,19 @@ public class LibraryTests
     }
 
     [Fact]
-    public void SaveLogAppendsTheLineToTheDaysFile()
+    public void SaveLogAppendsEachLineToTheDaysFile()
     {
-        string line = "test " + Guid.NewGuid();
         string file = Path.Combine(System.Windows.Forms.Application.StartupPath, "Log", DateTime.Today.ToString("yyyyMM"),
             "Data_" + DateTime.Now.ToString("yyyyMMdd") + (DateTime.Now.Hour > 13 ? "01" : "") + ".log");
-        // An append that overlaps another test's log line is lost, so the line is logged again each second.
-        for (int i = 0; i < 100 && !(File.Exists(file) && File.ReadAllText(file).Contains(line)); i++)
+        // Log calls close together, each appended on its own thread.
+        var lines = Enumerable.Range(0, 500).Select(i => "test " + Guid.NewGuid()).ToList();
+        lines.ForEach(Utils.SaveLog);
+        Thread.Sleep(1000);
+        using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
         {
-            if (i % 20 == 0)
-                Utils.SaveLog(line);
-            Thread.Sleep(50);
+            string text = reader.ReadToEnd();
+            Assert.Empty(lines.Where(line => !text.Contains(" " + line + Environment.NewLine)));
         }
-        Assert.Contains(" " + line + Environment.NewLine, File.ReadAllText(file));
     }
 
     [Fact]
