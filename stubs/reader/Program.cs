@@ -12,7 +12,7 @@ using System.Text;
 class Reader
 {
     const byte FindCard = 0x20, ReadBlock = 0x21, ReadThree = 0x22, WriteBlock = 0x23, WriteThree = 0x2E;
-    const byte SetTag = 0x13, Buzzing = 0x65, SetInfo = 0x90, GetInfo = 0x91;
+    const byte Buzzing = 0x65, GetInfo = 0x91;
 
     static string cardFile;
     static byte[] info;
@@ -50,10 +50,6 @@ class Reader
         {
             case GetInfo:
                 return info;
-            case SetInfo:
-                info = data;
-                return new byte[0];
-            case SetTag:
             case Buzzing:
                 return new byte[0];
         }
