@@ -528,10 +528,9 @@ namespace WordCard
                 List<byte> datas = new List<byte>();
                 datas.AddRange(InitPass);
                 byte[] recData;
-                // 33 is READ_SECTION (0x21) and only picks the reply timeout. The loop walks
-                // blocks 4, 8, 12 and so on for BlockCount sectors, and stops at the first
-                // failure.
-                temp = SendAndGetData(33, EncodeDataByBlock((int)Cmd.READ_SECTION, datas.ToArray(), blockIndex)
+                // The loop walks blocks 4, 8, 12 and so on for BlockCount sectors, and stops at
+                // the first failure.
+                temp = SendAndGetData((byte)Cmd.READ_SECTION, EncodeDataByBlock((int)Cmd.READ_SECTION, datas.ToArray(), blockIndex)
                     , out recData);
                 if (temp != (int)RETCODE.SUCCESS)
                 {
@@ -718,7 +717,7 @@ namespace WordCard
 
         /// <summary>
         /// Writes data to the trailer block of each of BlockCount sectors: 7, 11, 15 and so on up
-        /// to 63. 35 is WRITE_SECTION (0x23). The sector argument is not used.
+        /// to 63. The sector argument is not used.
         /// </summary>
         public void WriteSectorByEndBlock(out String msg, int sector, List<byte> data, CardInfo cardInfo, bool isReset = false)
         {
@@ -728,7 +727,7 @@ namespace WordCard
             for (int j=0; j< BlockCount; j++)
             {
                 byte[] recData;
-                temp = SendAndGetData(35, EncodeDataByBlock((int)Cmd.WRITE_SECTION, data.ToArray(), blockIndex,cardInfo,false,isReset)
+                temp = SendAndGetData((byte)Cmd.WRITE_SECTION, EncodeDataByBlock((int)Cmd.WRITE_SECTION, data.ToArray(), blockIndex,cardInfo,false,isReset)
                     , out recData);
                 if (temp != (int)RETCODE.SUCCESS)
                 {
