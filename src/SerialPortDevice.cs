@@ -124,7 +124,6 @@ namespace WordCard
             {
                 return (int)RETCODE.SENDERROR;
             }
-            List<byte> revlist = new List<byte>();
             int iBufLen = 0;
             int nTemp = 0;
             byte[] chBuf;
@@ -213,12 +212,12 @@ namespace WordCard
 
         private byte[] EncodeData(byte cmd, byte[] data)
         {
-            return EncodeData((byte)0x00, cmd, data);
+            return EncodeData(0x00, cmd, data);
         }
 
         public byte[] EncodeData1(byte cmd, byte[] data)
         {
-            return EncodeData((byte)0x00, cmd, data);
+            return EncodeData(0x00, cmd, data);
         }
 
         /// <summary>
@@ -238,8 +237,7 @@ namespace WordCard
 
             if (BytesNotBlank(data))
                 listData.AddRange(data);
-            var temp = ToXOR(listData.GetRange(2, listData.Count - 2).ToArray());
-            listData.Add(temp);
+            listData.Add(ToXOR(listData.GetRange(2, listData.Count - 2).ToArray()));
 
             return listData.ToArray();
         }
@@ -466,7 +464,7 @@ namespace WordCard
                 List<byte> c = new List<byte>(); ;
                 for (int i = 0; i < 48; i++)
                 {
-                    c.Add((byte)0);
+                    c.Add(0);
                 }
                 byte[] data = c.ToArray();
                 WriteSector(out msg, CardNoBlockIndex, data, cardInfo);
@@ -476,7 +474,7 @@ namespace WordCard
                 List<byte> s = new List<byte>();
                 for (int i = 0; i < 48; i++)
                 {
-                    s.Add((byte)0);
+                    s.Add(0);
                 }
                 data = s.ToArray();
                 CardNoBlockIndex += 4;
@@ -487,7 +485,7 @@ namespace WordCard
                 List<byte> d = new List<byte>();
                 for (int i = 0; i < 48; i++)
                 {
-                    d.Add((byte)0);
+                    d.Add(0);
                 }
                 data = d.ToArray();
                 CardNoBlockIndex += 4;
@@ -565,8 +563,7 @@ namespace WordCard
 
 
             listData.AddRange(data);
-            var temp = ToXOR(listData.GetRange(2, listData.Count - 2).ToArray());
-            listData.Add(temp);
+            listData.Add(ToXOR(listData.GetRange(2, listData.Count - 2).ToArray()));
 
             return listData.ToArray();
         }
@@ -577,12 +574,10 @@ namespace WordCard
         public int SendAndGetData(byte cmd, byte[] data, out byte[] outBytes)
         {
             outBytes = null;
-            var sdata = data;
-            if (!SendData(sdata))
+            if (!SendData(data))
             {
                 return (int)RETCODE.SENDERROR;
             }
-            List<byte> revlist = new List<byte>();
             int iBufLen = 0;
             int nTemp = 0;
             byte[] chBuf;

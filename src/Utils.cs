@@ -67,11 +67,9 @@ namespace WordCard
         }
         public static string ToMD5String(string str)
         {
-            string yanzhengma = str;
-
             string md5str = "";
 
-            byte[] data = MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(yanzhengma));
+            byte[] data = MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(str));
 
             for (int i = 0; i < data.Length; i++)
             {
