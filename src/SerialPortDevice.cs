@@ -12,7 +12,7 @@ namespace WordCard
     /// </summary>
     public class SerialPortDevice : IDevice
     {
-        private SerialPort SerialPorts;//定义串口
+        private SerialPort serialPort;//定义串口
         //端口号名称
         public String PortName
         {
@@ -43,10 +43,10 @@ namespace WordCard
             {
                 // Mark parity, 19200 baud, 8 data bits and one stop bit must match the reader's
                 // serial settings, or replies will not decode.
-                SerialPorts = new SerialPort(PortName, BaudRate, Parity.Mark, DataBits, StopBits); //初始化端口
-                SerialPorts.ReadTimeout = 5000;
-                SerialPorts.WriteTimeout = 1000;
-                SerialPorts.Open();//打开端口
+                serialPort = new SerialPort(PortName, BaudRate, Parity.Mark, DataBits, StopBits); //初始化端口
+                serialPort.ReadTimeout = 5000;
+                serialPort.WriteTimeout = 1000;
+                serialPort.Open();//打开端口
             }
             catch (Exception ex)
             {
@@ -55,7 +55,7 @@ namespace WordCard
                 return false;
             }
 
-            return SerialPorts.IsOpen;
+            return serialPort.IsOpen;
         }
         public int OpenPortDevice()
         {
@@ -66,16 +66,16 @@ namespace WordCard
         //关闭串口，释放资源
         public void Close()
         {
-            if (SerialPorts != null)
+            if (serialPort != null)
             {
-                SerialPorts.Close();
+                serialPort.Close();
                 //资源的释放
                 Utils.SaveLog("端口正常关闭");
             }
             // The short pause after closing gives the driver time to release the port before a
             // following OpenPort on the same name.
             System.Threading.Thread.Sleep(50);
-            SerialPorts = null;
+            serialPort = null;
         }
 
         //发数据
@@ -83,7 +83,7 @@ namespace WordCard
         {
             try
             {
-                SerialPorts.Write(data, 0, data.Length);
+                serialPort.Write(data, 0, data.Length);
             }
             catch
             {
@@ -97,7 +97,7 @@ namespace WordCard
         {
             try
             {
-                SerialPorts.Read(buf, 0, bytesCount);
+                serialPort.Read(buf, 0, bytesCount);
             }
             catch
             {
@@ -107,7 +107,7 @@ namespace WordCard
         }
         public int GetEnableReadBytesCount()
         {
-            return SerialPorts.BytesToRead;
+            return serialPort.BytesToRead;
         }
 
 
@@ -279,7 +279,7 @@ namespace WordCard
             int nStep = 0;
             int nLen = 0;
             List<byte> ltBuffer = new List<byte>();
-            List<byte> temp = new List<byte>();
+            List<byte> payload = new List<byte>();
             for (int j = 0; j < vs.Length; j++)
             {
                 var tmp = vs[j];
@@ -314,7 +314,7 @@ namespace WordCard
                         for (int i = 0; i < nLen; i++)
                         {
                             ltBuffer.Add(vs[j]);
-                            temp.Add(vs[j]);
+                            payload.Add(vs[j]);
                             if (vs[j] == SOH_DAT)
                             {
                                 // A stuffed 0xAA as the last received byte makes vs[j + 1] run
@@ -350,8 +350,8 @@ namespace WordCard
             // gives PACKDATAERROR. listBytes stays null when the payload is empty.
             if (nStep != 6)
                 return (int)RETCODE.PACKDATAERROR;
-            if (temp.Count > 0)
-                listBytes = temp.ToArray();
+            if (payload.Count > 0)
+                listBytes = payload.ToArray();
             return (int)RETCODE.SUCCESS;
         }
 
@@ -521,12 +521,12 @@ namespace WordCard
             msg ="";
             int temp = 0;
             int blockIndex = BeginBlockIndex;          
-            for (int j = 0; j < BlockCount; j++)
+            for (int j = 0; j < SectorCount; j++)
             {
                 List<byte> datas = new List<byte>();
                 datas.AddRange(InitPass);
                 byte[] recData;
-                // The loop walks blocks 4, 8, 12 and so on for BlockCount sectors, and stops at
+                // The loop walks blocks 4, 8, 12 and so on for SectorCount sectors, and stops at
                 // the first failure.
                 temp = SendAndGetData((byte)Cmd.READ_SECTION, EncodeDataByBlock((int)Cmd.READ_SECTION, datas.ToArray(), blockIndex)
                     , out recData);
@@ -668,10 +668,10 @@ namespace WordCard
 
 
         /// <summary>
-        /// Writes one 48-byte sector (three 16-byte blocks) from block index sector. If the write
+        /// Writes one 48-byte sector (three 16-byte blocks) from the given block on. If the write
         /// reports an error, the sector is read back, and a matching read counts as success.
         /// </summary>
-        private void WriteSector(out String msg, int sector, byte[] data, CardInfo cardInfo)
+        private void WriteSector(out String msg, int block, byte[] data, CardInfo cardInfo)
         {
             msg = "";
             if (data.Length != 48)
@@ -682,12 +682,12 @@ namespace WordCard
 
             int temp = 0;
             byte[] recData = null;
-            temp = SendAndGetData((byte)Cmd.CONTINUOUS_WRITE_SECTION, EncodeDataByBlock((int)Cmd.CONTINUOUS_WRITE_SECTION, data, sector, cardInfo, false), out recData);
+            temp = SendAndGetData((byte)Cmd.CONTINUOUS_WRITE_SECTION, EncodeDataByBlock((int)Cmd.CONTINUOUS_WRITE_SECTION, data, block, cardInfo, false), out recData);
             if (temp != (int)RETCODE.SUCCESS)
             {
-                // Read-back of the sector that holds block index sector runs with msg cleared by
+                // Read-back of the sector that holds that block runs with msg cleared by
                 // readSector; msg stays non-empty only if the data differs.
-                byte[] readData = readSector(out msg, false, sector / 4);
+                byte[] readData = readSector(out msg, false, block / 4);
                 if (readData == null || !data.SequenceEqual(readData))
                 {
                     msg = Error.GetErrorMsg(temp);
@@ -711,7 +711,7 @@ namespace WordCard
         }
 
         /// <summary>
-        /// Writes data to the trailer block of each of BlockCount sectors: 7, 11, 15 and so on up
+        /// Writes data to the trailer block of each of SectorCount sectors: 7, 11, 15 and so on up
         /// to 63. The sector argument is not used.
         /// </summary>
         public void WriteSectorByEndBlock(out String msg, int sector, List<byte> data, CardInfo cardInfo, bool isReset = false)
@@ -719,7 +719,7 @@ namespace WordCard
             msg = "";
             int temp = 0;
             int blockIndex = EndBlockIndex;
-            for (int j=0; j< BlockCount; j++)
+            for (int j=0; j< SectorCount; j++)
             {
                 byte[] recData;
                 temp = SendAndGetData((byte)Cmd.WRITE_SECTION, EncodeDataByBlock((int)Cmd.WRITE_SECTION, data.ToArray(), blockIndex,cardInfo,false,isReset)
@@ -738,7 +738,7 @@ namespace WordCard
         /// <summary>
         /// 15 sectors starting at sector 1 cover sectors 1 to 15 of a 16-sector card.
         /// </summary>
-        private int BlockCount
+        private int SectorCount
         {
             get;
             set;
