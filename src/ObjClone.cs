@@ -19,9 +19,9 @@ namespace WordCard
                     BinaryFormatter bf = new BinaryFormatter();
                     bf.Serialize(ms, t);
 
-                    byte[] aa = ms.ToArray();
+                    byte[] bytes = ms.ToArray();
                     ms.Seek(0, SeekOrigin.Begin);
-                    object obj = bf.Deserialize(new MemoryStream(aa));
+                    object obj = bf.Deserialize(new MemoryStream(bytes));
                     ms.Close();
                     return obj as T;
                 }

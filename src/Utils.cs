@@ -101,18 +101,18 @@ namespace WordCard
             // swallowed.
             lock (lockLog)
             {
-                string var = System.IO.Path.Combine(System.Windows.Forms.Application.StartupPath,
+                string logDir = System.IO.Path.Combine(System.Windows.Forms.Application.StartupPath,
                     "Log", DateTime.Today.ToString("yyyy-MM").Replace("-", ""));
-                if (!System.IO.Directory.Exists(var))
+                if (!System.IO.Directory.Exists(logDir))
                 {
-                    System.IO.Directory.CreateDirectory(var);
+                    System.IO.Directory.CreateDirectory(logDir);
                 }
 
-                string logFile = System.IO.Path.Combine(var, "Data_" + DateTime.Now.ToString("yyyyMMdd") + ".log");
+                string logFile = System.IO.Path.Combine(logDir, "Data_" + DateTime.Now.ToString("yyyyMMdd") + ".log");
                 // From 14:00 on, the day's entries go to a second file with an "01" suffix.
                 if (DateTime.Now.Hour > 13)
                 {
-                    logFile = System.IO.Path.Combine(var, "Data_" + DateTime.Now.ToString("yyyyMMdd") + "01.log");
+                    logFile = System.IO.Path.Combine(logDir, "Data_" + DateTime.Now.ToString("yyyyMMdd") + "01.log");
                 }
 
                 new System.Threading.Thread(new System.Threading.ThreadStart(() =>
